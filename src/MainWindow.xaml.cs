@@ -266,6 +266,7 @@ namespace McSEIS_AT_UPDATE
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                MessageBox.Show(ex.Message, "COM Error", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
 
             return ret;
@@ -638,9 +639,9 @@ namespace McSEIS_AT_UPDATE
 
                         SerialSend("\r");
                         // ２セットしないと、先頭１行が送られない
-                        System.Threading.Tasks.Task.Delay(1000);
+                        Thread.Sleep(1000);
                         SerialSend("\r");
-                        System.Threading.Tasks.Task.Delay(1000);
+                        Thread.Sleep(1000);
 
                     }
                     break;
