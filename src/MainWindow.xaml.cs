@@ -378,7 +378,7 @@ namespace McSEIS_AT_UPDATE
             //
             // ロードシーケンス開始
             //
-            SendToRouching(1);
+            SendUpdateStep(1);
         }
 
 
@@ -490,7 +490,7 @@ namespace McSEIS_AT_UPDATE
         // ロード中の処理
         // 開始時はstart=1 応答受信時はstart=0
         //
-        private void SendToRouching( int start = 0 )
+        private void SendUpdateStep( int start = 0 )
         {
             // Every step restarts the timeout, so the 10 s limit applies to each reply, not to the
             // whole update. This 10 s also replaces the 5 s set in the constructor, because tmout
@@ -674,7 +674,7 @@ namespace McSEIS_AT_UPDATE
 
             if ( ok == 1)
             {
-                SendToRouching();
+                SendUpdateStep();
 
             }
         }
