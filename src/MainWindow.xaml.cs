@@ -31,7 +31,7 @@ namespace McSEIS_AT_UPDATE
         // 常時監視タイマー
         DispatcherTimer tmSerial;
         DispatcherTimer tmout;
-        DispatcherTimer tmreflash;
+        DispatcherTimer tmrefresh;
 
         // シリアルポート
         private SerialPort serialport;
@@ -100,10 +100,10 @@ namespace McSEIS_AT_UPDATE
             //
             // 画面更新
             //
-            tmreflash = new DispatcherTimer(DispatcherPriority.Normal);
-            tmreflash.Interval = new TimeSpan(0, 0, 0, 0, 500); // 500ms
-            tmreflash.Tick += new EventHandler(Tmreflash_Tick);
-            tmreflash.Start();
+            tmrefresh = new DispatcherTimer(DispatcherPriority.Normal);
+            tmrefresh.Interval = new TimeSpan(0, 0, 0, 0, 500); // 500ms
+            tmrefresh.Tick += new EventHandler(Tmrefresh_Tick);
+            tmrefresh.Start();
 
             textBox1.Text = Directory.GetCurrentDirectory();
 
@@ -585,7 +585,7 @@ namespace McSEIS_AT_UPDATE
         //
         // 画面更新
         //
-        private void Tmreflash_Tick(object sender, EventArgs e)
+        private void Tmrefresh_Tick(object sender, EventArgs e)
         {
             //
             // 少しでもログ表示の負荷を減らす。
