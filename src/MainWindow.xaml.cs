@@ -305,7 +305,7 @@ namespace McSEIS_AT_UPDATE
 
             dialog.FilterIndex = 1;
             dialog.Filter = "HEXファイル(.hex)|*.hex";
-            dialog.FileName = dialog.InitialDirectory = textBox1.Text.ToString();
+            dialog.FileName = dialog.InitialDirectory = textBox1.Text;
 
             if (dialog.ShowDialog() == true)
             {
@@ -400,10 +400,8 @@ namespace McSEIS_AT_UPDATE
 
             Console.WriteLine(BitConverter.ToString(dat));
             serialport.Write(dat, 0, dat.Length);
-            {
-                return true;
-            }
-       }
+            return true;
+        }
 
         private bool SerialSend(string str)
         {
@@ -547,7 +545,7 @@ namespace McSEIS_AT_UPDATE
 
                         // The percentage is taken before ghexidx is incremented, so it never
                         // reaches 100%. For example, 250 sent of 1000 shows "00250 / 01000(25%)".
-                        double per = (double)ghexidx / (double)gIntelHex.Count;
+                        double per = (double)ghexidx / gIntelHex.Count;
                         label1.Content = ghexidx.ToString("00000") + " / " + gIntelHex.Count.ToString("00000") + "(" + per.ToString("0%") + ")";
                         ghexidx++;
                     }
